@@ -8,6 +8,12 @@ using System.Text.Json.Serialization;
 
 namespace D2RMMVanillaRefManager
 {
+    internal enum ReferenceStrength
+    {
+        Optional,
+        Required
+    }
+
     internal sealed record VanillaReference(
         string RelativePath,
         ReferenceStrength Strength,

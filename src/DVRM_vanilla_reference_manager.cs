@@ -390,11 +390,5 @@ namespace D2RMMVanillaRefManager
         }
         private static List<JsonElement> GetArray(JsonElement obj, string name)
             => TryGet(obj, name, out var item) && item.ValueKind == JsonValueKind.Array ? item.EnumerateArray().ToList() : new List<JsonElement>();
-
-        private sealed partial record ObservedFunctionInvocation(
-            List<AValue> Args,
-            Dictionary<string, AValue> OuterValues,
-            List<Dictionary<string, List<FunctionInfo>>> OuterFunctionScopes,
-            string Signature);
     }
 }

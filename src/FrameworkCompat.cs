@@ -2,6 +2,7 @@ namespace D2RMMVanillaRefManager
 {
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -14,6 +15,14 @@ internal static class FrameworkCompat
 public static string ExecutablePath
 {
 get { return Application.ExecutablePath; }
+}
+
+public static float GetDeviceDpi(Control control)
+{
+using (Graphics graphics = control.CreateGraphics())
+{
+return graphics.DpiX;
+}
 }
 
 public static int Clamp(int value, int min, int max)
@@ -98,5 +107,12 @@ public static readonly ReferenceEqualityComparer<T> Instance = new ReferenceEqua
 private ReferenceEqualityComparer() { }
 public bool Equals(T x, T y) { return object.ReferenceEquals(x, y); }
 public int GetHashCode(T obj) { return RuntimeHelpers.GetHashCode(obj); }
+}
+}
+
+namespace System.Runtime.CompilerServices
+{
+internal static class IsExternalInit
+{
 }
 }

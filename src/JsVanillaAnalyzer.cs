@@ -19,7 +19,6 @@ namespace D2RMMVanillaRefManager
     {
         private readonly string _modRoot;
         private readonly string _dataRoot;
-        private string _staticAuditTargetCallId;
         private readonly long _maxOperations;
         private readonly int _maxLoopItems;
         private const int LargePatchMapThreshold = 64;
@@ -365,7 +364,7 @@ namespace D2RMMVanillaRefManager
             var scopes = new Stack<Dictionary<string, List<FunctionInfo>>>();
             scopes.Push(_globalFunctions);
             var scanning = new HashSet<FunctionInfo>(ReferenceEqualityComparer<FunctionInfo>.Instance);
-            ScanStaticallyReachableCode(root, scopes, scanning, inFunction: false);
+            ScanStaticallyReachableCode(root, scopes, scanning, allowFunctionBody: false);
         }
 
         private static bool TryResolveStaticFunctions(Stack<Dictionary<string, List<FunctionInfo>>> scopes, string name, out List<FunctionInfo> functions)
@@ -390,7 +389,7 @@ namespace D2RMMVanillaRefManager
             try
             {
                 if (TryGet(function.Node, "body", out JsonElement body))
-                    ScanStaticallyReachableCode(body, scopes, scanning, inFunction: false);
+                    ScanStaticallyReachableCode(body, scopes, scanning, allowFunctionBody: false);
             }
             finally
             {
@@ -415,7 +414,7 @@ namespace D2RMMVanillaRefManager
             try
             {
                 if (TryGet(functionNode, "body", out JsonElement body))
-                    ScanStaticallyReachableCode(body, scopes, scanning, inFunction: false);
+                    ScanStaticallyReachableCode(body, scopes, scanning, allowFunctionBody: false);
             }
             finally
             {

@@ -1092,7 +1092,7 @@ namespace D2RMMVanillaRefManager
             Rectangle workingArea = Screen.FromPoint(Cursor.Position).WorkingArea;
             if (workingArea.Width <= 0 || workingArea.Height <= 0) return;
 
-            int margin = Math.Max(8, (int)Math.Round(12 * DeviceDpi / 96.0));
+            int margin = Math.Max(8, (int)Math.Round(12 * FrameworkCompat.GetDeviceDpi(this) / 96.0));
             int desiredWidth = Math.Max(760, settings.WindowWidth);
             int desiredHeight = Math.Max(520, settings.WindowHeight);
             int width = Math.Min(desiredWidth, Math.Max(640, workingArea.Width - margin * 2));
