@@ -294,7 +294,7 @@ namespace D2RMMVanillaRefManager
                     {
                         continue;
                     }
-                    string absoluteSource = Path.Combine(_modRoot, source);
+                    string absoluteSource = Path.Combine(_modRoot, source.Replace('\\', Path.DirectorySeparatorChar));
                     if (Directory.Exists(absoluteSource))
                     {
                         if (PathResolver.ContainsIgnoredWorkDirectory(source, true)) continue;
@@ -312,7 +312,7 @@ namespace D2RMMVanillaRefManager
                     }
                     else if (File.Exists(absoluteSource) && PathResolver.IsJsonOrTxt(absoluteSource))
                     {
-                        string final = PathResolver.NormalizeGamePath(Path.Combine(destination, Path.GetFileName(source)));
+                        string final = PathResolver.NormalizeGamePath(Path.Combine(destination, Path.GetFileName(absoluteSource)));
                         if (PathResolver.IsSafeRelativeGamePath(final) && PathResolver.IsVanillaGameDataPath(final) && PathResolver.IsJsonOrTxt(final))
                         {
                             AddReference(final, ReferenceStrength.Optional, "copyFile", "mod.js / " + ctx.ScopeName);

@@ -34,8 +34,8 @@ namespace D2RMMVanillaRefManager
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     string normalized = PathResolver.NormalizeGamePath(reference.RelativePath);
-                    string source = Path.Combine(dataRoot, normalized);
-                    string destination = Path.Combine(vanillaRoot, normalized);
+                    string source = Path.Combine(dataRoot, normalized.Replace('\\', Path.DirectorySeparatorChar));
+                    string destination = Path.Combine(vanillaRoot, normalized.Replace('\\', Path.DirectorySeparatorChar));
                     if (!File.Exists(source))
                     {
                         string reason = IsReadApi(reference.Api)
