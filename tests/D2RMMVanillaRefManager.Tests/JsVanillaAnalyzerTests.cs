@@ -1,0 +1,91 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace D2RMMVanillaRefManager.Tests
+{
+    public class JsVanillaAnalyzerTests
+    {
+        private static string Describe(ModAnalysisResult result)
+        {
+            return string.Join("\n", result.References.Select(x => x.Strength + " " + x.Api + " " + x.RelativePath)
+                .Concat(result.Unresolved.Select(x => (x.Optional ? "ADVISORY " : "CRITICAL ") + x.Api)));
+        }
+
+        [Fact]
+        public void ReferencesFollowReadsWritesAndPathExpressions()
+        {
+            using var folder = new TestFolder();
+            string source = string.Join("\n",
+                "function patch(file) { const d = D2RMM.readJson(file); D2RMM.writeJson(file, d); }",
+                "patch('global\\\\excel\\\\a.json');",
+                "for (const f of ['hd/b.json']) { D2RMM.readJson(f); }",
+                "const o = { x: 'local/lng/strings/c.json' };",
+                "for (const k in o) { D2RMM.readJson(o[k]); }",
+                "['global/d.txt'].forEach(p => D2RMM.readTsv(p));",
+                "const lang = 'enUS';",
+                "D2RMM.readJson(`local/lng/strings/${lang}.json`);",
+                "D2RMM.writeJson('global/' + 'e.json', {});",
+                "D2RMM.readJson('global/f.png');",
+                "D2RMM.readJson('config/internal.json');",
+                "D2RMM.readJson(config.input);",
+                "D2RMM.writeJson(config.output, {});");
+
+            ModAnalysisResult result = new JsVanillaAnalyzer(folder.Root).Analyze(source);
+
+            Assert.Equal(string.Join("\n",
+                @"Required readTsv global\d.txt",
+                @"Optional writeJson global\e.json",
+                @"Required readJson global\excel\a.json",
+                @"Required readJson hd\b.json",
+                @"Required readJson local\lng\strings\c.json",
+                @"Required readJson local\lng\strings\enUS.json",
+                "CRITICAL readJson",
+                "ADVISORY writeJson"), Describe(result));
+        }
+
+        [Fact]
+        public void CopyFileOfModFolderListsItsJsonFilesButSkipsWorkFolders()
+        {
+            using var folder = new TestFolder();
+            folder.Write("hd/global/ui/panel/a.json", "{}");
+            folder.Write("hd/global/ui/panel/b.png", "");
+            folder.Write("hd/global/ui/작업/c.json", "{}");
+            folder.Write("hd/global/ui/(old)/d.json", "{}");
+
+            ModAnalysisResult result = new JsVanillaAnalyzer(folder.Root).Analyze("D2RMM.copyFile('hd/global/ui', 'hd/global/ui', true);");
+
+            Assert.Equal(@"Optional copyFile hd\global\ui\panel\a.json", Describe(result));
+        }
+
+        [Fact]
+        public void PathsFromItemsJsonResolveOnlyWhenDataRootHoldsIt()
+        {
+            using var folder = new TestFolder();
+            folder.Write("data/hd/items/items.json", "[{\"asset\":\"sword\"}]");
+            string source = "const items = D2RMM.readJson('hd\\\\items\\\\items.json');\nD2RMM.readJson('hd/items/' + items[0].asset + '.json');";
+
+            ModAnalysisResult withData = new JsVanillaAnalyzer(folder.Root, Path.Combine(folder.Root, "data")).Analyze(source);
+            ModAnalysisResult withoutData = new JsVanillaAnalyzer(folder.Root).Analyze(source);
+
+            Assert.Equal("Required readJson hd\\items\\items.json\nRequired readJson hd\\items\\sword.json", Describe(withData));
+            Assert.Equal("Required readJson hd\\items\\items.json\nADVISORY readJson", Describe(withoutData));
+        }
+
+        [Fact]
+        public void BudgetReachedKeepsFoundReferencesAndAddsAnalyzerEntry()
+        {
+            using var folder = new TestFolder();
+            string source = "const a = [" + string.Join(",", Enumerable.Range(0, 200)) + "];\n"
+                + "for (const x of a) { for (const y of a) { D2RMM.readJson('global/' + x + '.json'); } }";
+
+            ModAnalysisResult result = new JsVanillaAnalyzer(folder.Root).Analyze(source);
+
+            Assert.True(result.BudgetExceeded);
+            Assert.Contains(result.References, x => x.RelativePath == @"global\0.json");
+            UnresolvedReference budget = Assert.Single(result.Unresolved);
+            Assert.Equal("analyzer", budget.Api);
+            Assert.False(budget.Optional);
+        }
+    }
+}
