@@ -22,12 +22,12 @@ namespace D2RMMVanillaRefManager
                 var stopwatch = Stopwatch.StartNew();
                 string note = string.Empty;
                 AnalysisOutcome outcome = await RunWorkerAsync(mod, dataRoot, "quick", token);
-                if (outcome.Record!.BudgetExceeded && !outcome.TimedOut && !outcome.Cancelled)
+                if (outcome.Record.BudgetExceeded)
                 {
                     note = "빠른 1차 분석 지연 → 정밀 재분석";
                     outcome = await RunWorkerAsync(mod, dataRoot, "deep", token);
                 }
-                outcome.Record!.AnalyzerNote = note;
+                outcome.Record.AnalyzerNote = note;
                 outcome.Record.DurationMs = stopwatch.ElapsedMilliseconds;
                 progress.Report(outcome);
                 if (outcome.TimedOut || outcome.Cancelled || outcome.Record.Status == "실패") abnormal.Add(outcome);
