@@ -99,7 +99,7 @@ namespace D2RMMVanillaRefManager
             record.Performance = analysis.Performance;
             record.References = analysis.References;
             record.Unresolved = analysis.Unresolved;
-            record.Status = analysis.Unresolved.Any(x => !x.Optional) ? "미해석" : (analysis.Unresolved.Count > 0 ? "주의" : "완료");
+            record.Status = record.RequiredUnresolvedCount > 0 ? "미해석" : (record.UnresolvedCount > 0 ? "주의" : "완료");
             return new AnalysisOutcome { Mod = mod, Record = record };
         }
     }
