@@ -293,6 +293,7 @@ namespace D2RMMVanillaRefManager
                     {
                         joined.UnionWith(AValue.FromString(item));
                     }
+                    if (targetValue.Unknown || targetValue.Array.Any(x => x.Unknown)) joined.UnionWith(AValue.UnknownValue(targetValue.ExternalDataDependent));
 
                     return joined.IsEmpty ? AValue.FromString(string.Empty) : joined;
                 }

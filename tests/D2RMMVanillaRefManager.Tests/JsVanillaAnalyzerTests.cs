@@ -87,5 +87,23 @@ namespace D2RMMVanillaRefManager.Tests
             Assert.Equal("analyzer", budget.Api);
             Assert.False(budget.Optional);
         }
+
+        [Fact]
+        public void PartlyKnownValueStaysUnknownInTemplatesAndJoins()
+        {
+            using var folder = new TestFolder();
+            string source = string.Join("\n",
+                "const lang = config.lang || 'enUS';",
+                "if (`${lang}` === 'enUS') { D2RMM.readTsv('global/a.txt'); } else { D2RMM.readTsv('global/b.txt'); }",
+                "if (['x', lang].join('') === 'xenUS') { D2RMM.readTsv('global/c.txt'); } else { D2RMM.readTsv('global/d.txt'); }");
+
+            ModAnalysisResult result = new JsVanillaAnalyzer(folder.Root).Analyze(source);
+
+            Assert.Equal(string.Join("\n",
+                @"Required readTsv global\a.txt",
+                @"Required readTsv global\b.txt",
+                @"Required readTsv global\c.txt",
+                @"Required readTsv global\d.txt"), Describe(result));
+        }
     }
 }

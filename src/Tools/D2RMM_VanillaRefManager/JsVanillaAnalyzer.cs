@@ -151,7 +151,7 @@ namespace D2RMMVanillaRefManager
                         result.Strings.Add(left + right);
                     }
                 }
-                if (result.Strings.Count == 0) result.Unknown = true;
+                if (result.Strings.Count == 0 || a.Unknown || b.Unknown) result.Unknown = true;
                 return result;
             }
         }
