@@ -115,10 +115,10 @@ namespace D2RMMVanillaRefManager
                         TypeOf(args[0]) == "CallExpression" &&
                         TryGet(args[0], "callee", out var stringifyCallee) &&
                         TypeOf(stringifyCallee) == "MemberExpression" &&
-                        TryGet(stringifyCallee, "object", out var parsedObject) &&
-                        TryGet(stringifyCallee, "property", out var parsedProperty) &&
-                        TypeOf(parsedObject) == "Identifier" && TryString(parsedObject, "name", out var parsedObjectName) && parsedObjectName == "JSON" &&
-                        TypeOf(parsedProperty) == "Identifier" && TryString(parsedProperty, "name", out var parsedPropertyName) && parsedPropertyName == "stringify")
+                        TryGet(stringifyCallee, "object", out var stringifyObject) &&
+                        TryGet(stringifyCallee, "property", out var stringifyProperty) &&
+                        TypeOf(stringifyObject) == "Identifier" && TryString(stringifyObject, "name", out var stringifyObjectName) && stringifyObjectName == "JSON" &&
+                        TypeOf(stringifyProperty) == "Identifier" && TryString(stringifyProperty, "name", out var stringifyPropertyName) && stringifyPropertyName == "stringify")
                     {
                         var stringifyArgs = GetArray(args[0], "arguments");
                         if (stringifyArgs.Count > 0)
@@ -175,9 +175,8 @@ namespace D2RMMVanillaRefManager
 
                 if (TypeOf(memberObject) == "Identifier" && TryString(memberObject, "name", out objectName) && objectName == "Object" && propertyName == "keys")
                 {
-                    var keysArgs = GetArray(call, "arguments");
-                    if (keysArgs.Count == 0) return AValue.UnknownValue(false);
-                    var objectValue = Evaluate(keysArgs[0], env, ctx);
+                    if (args.Count == 0) return AValue.UnknownValue(false);
+                    var objectValue = Evaluate(args[0], env, ctx);
                     var knownKeys = objectValue.GetKnownObjectKeys().Take(_maxLoopItems).ToList();
                     if (knownKeys.Count == 0) return AValue.UnknownValue(false);
                     return AValue.FromArray(knownKeys.Select(AValue.FromString).ToList()).WithExternalDataDependency(objectValue.ExternalDataDependent);
@@ -189,9 +188,8 @@ namespace D2RMMVanillaRefManager
                     TypeOf(objectExpr) == "Identifier" && TryString(objectExpr, "name", out var globalObjectName) && globalObjectName == "Object" &&
                     TypeOf(objectPropertyExpression) == "Identifier" && TryString(objectPropertyExpression, "name", out var objectPropertyName) && objectPropertyName == "prototype")
                 {
-                    var objectArgs = GetArray(call, "arguments");
-                    if (objectArgs.Count == 0) return AValue.UnknownValue(false);
-                    var target = Evaluate(objectArgs[0], env, ctx);
+                    if (args.Count == 0) return AValue.UnknownValue(false);
+                    var target = Evaluate(args[0], env, ctx);
                     var result = AValue.Empty().WithExternalDataDependency(target.ExternalDataDependent);
                     if (target.Array != null) result.UnionWith(AValue.FromString("[object Array]"));
                     if (target.Object != null || target.StaticObjectKeys != null) result.UnionWith(AValue.FromString("[object Object]"));

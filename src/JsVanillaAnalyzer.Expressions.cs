@@ -156,10 +156,10 @@ namespace D2RMMVanillaRefManager {
 
         private AValue EvaluateObject(JsonElement expr, Env env, ExecContext ctx) {
             var props = GetArray(expr, "properties");
-            if (props.Count >= 4) {
+            if (props.Count >= CompactFilePatchMapThreshold) {
                 var staticKeys = new List<string>(Math.Min(props.Count, MaxKnownObjectKeys));
                 int jsonLikeKeyCount = 0;
-                int jsonLikeDataValueCount = 0;
+                int dataFileKeyCount = 0;
                 int obviousNestedDataCount = 0;
                 int largeEntityPayloadCount = 0;
                 bool sawPotentialNestedGameDataPath = false;
@@ -172,7 +172,7 @@ namespace D2RMMVanillaRefManager {
                     staticKeys.Add(key);
                     if (key.EndsWith(".json", StringComparison.OrdinalIgnoreCase) ||
                         key.EndsWith(".txt", StringComparison.OrdinalIgnoreCase)) {
-                        jsonLikeDataValueCount++;
+                        dataFileKeyCount++;
                     }
 
                     var valueType = TypeOf(valueNode);
@@ -191,8 +191,8 @@ namespace D2RMMVanillaRefManager {
                 }
 
                 bool strongJsonLikeObject =
-                    jsonLikeKeyCount >= 4 &&
-                    jsonLikeDataValueCount * 4 >= jsonLikeKeyCount * 3 &&
+                    jsonLikeKeyCount >= CompactFilePatchMapThreshold &&
+                    dataFileKeyCount * 4 >= jsonLikeKeyCount * 3 &&
                     obviousNestedDataCount * 4 >= jsonLikeKeyCount * 3;
                 bool effectiveLargePatchMap =
                     jsonLikeKeyCount >= LargePatchMapThreshold ||
@@ -326,7 +326,7 @@ namespace D2RMMVanillaRefManager {
             }
 
             if (baseVal.Array != null) {
-                if (!computed && TypeOf(prop) == "Identifier" && TryString(prop, "name", out var nm) && nm == "length") {
+                if (!computed && TypeOf(prop) == "Identifier" && TryString(prop, "name", out var arrayPropertyName) && arrayPropertyName == "length") {
                     if (baseVal.Unknown) return AValue.UnknownValue(baseVal.ExternalDataDependent);
                     return AValue.FromNumber(baseVal.Array.Count.ToString(CultureInfo.InvariantCulture)).WithExternalDataDependency(baseVal.ExternalDataDependent);
                 }
@@ -351,7 +351,7 @@ namespace D2RMMVanillaRefManager {
                 if (!union.IsEmpty) return union;
             }
 
-            if (baseVal.Strings.Count > 0 && !computed && TypeOf(prop) == "Identifier" && TryString(prop, "name", out var slName) && slName == "length") {
+            if (baseVal.Strings.Count > 0 && !computed && TypeOf(prop) == "Identifier" && TryString(prop, "name", out var stringPropertyName) && stringPropertyName == "length") {
                 var union = AValue.Empty();
                 foreach (var s in baseVal.Strings) {
                     union.UnionWith(AValue.FromNumber(s.Length.ToString(CultureInfo.InvariantCulture)));

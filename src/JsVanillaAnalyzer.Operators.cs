@@ -45,7 +45,7 @@ namespace D2RMMVanillaRefManager
                 }
             }
 
-            if (type == "UnaryExpression" && TryString(expr, "operator", out string un) && un == "!" && TryGet(expr, "argument", out JsonElement argument))
+            if (type == "UnaryExpression" && TryString(expr, "operator", out string unaryOp) && unaryOp == "!" && TryGet(expr, "argument", out JsonElement argument))
             {
                 TruthValue t = EvaluateCondition(argument, env, ctx);
                 return t == TruthValue.True ? TruthValue.False : t == TruthValue.False ? TruthValue.True : TruthValue.Unknown;
@@ -136,8 +136,8 @@ namespace D2RMMVanillaRefManager
             if (type == "BinaryExpression" && TryString(expr, "operator", out string op) && (op == "===" || op == "==" || op == "!==" || op == "!=")
                 && TryGet(expr, "left", out JsonElement l) && TryGet(expr, "right", out JsonElement r))
             {
-                bool leftNull = TypeOf(l) == "Literal" && TryGet(l, "value", out JsonElement lit) && lit.ValueKind == JsonValueKind.Null;
-                bool rightNull = TypeOf(r) == "Literal" && TryGet(r, "value", out JsonElement ritval2) && ritval2.ValueKind == JsonValueKind.Null;
+                bool leftNull = TypeOf(l) == "Literal" && TryGet(l, "value", out JsonElement leftLit) && leftLit.ValueKind == JsonValueKind.Null;
+                bool rightNull = TypeOf(r) == "Literal" && TryGet(r, "value", out JsonElement rightLit) && rightLit.ValueKind == JsonValueKind.Null;
                 if (leftNull ^ rightNull)
                 {
                     JsonElement nonNullSide = leftNull ? r : l;
@@ -151,8 +151,8 @@ namespace D2RMMVanillaRefManager
                         bool nonNullHasNullScalar = nonNullValue.HasScalar(ScalarKind.Null);
                         if (nonNullHasCollection && !nonNullHasNullScalar)
                         {
-                            bool flipped = op == "===" || op == "==";
-                            return flipped ? TruthValue.False : TruthValue.True;
+                            bool equal = op == "===" || op == "==";
+                            return equal ? TruthValue.False : TruthValue.True;
                         }
 
                         if (nonNullHasNullScalar && !nonNullHasCollection)
@@ -165,14 +165,14 @@ namespace D2RMMVanillaRefManager
 
                 AValue lv = Evaluate(l, env, ctx);
                 AValue rv = Evaluate(r, env, ctx);
-                bool isNegated = op == "===" || op == "==";
+                bool isEquality = op == "===" || op == "==";
                 bool strict = op == "===" || op == "!==";
 
                 if (!lv.Unknown && !rv.Unknown && strict
                     && (lv.Array != null || lv.Object != null || lv.StaticObjectKeys != null) != (rv.Array != null || rv.Object != null || rv.StaticObjectKeys != null)
                     && (lv.Array != null || lv.Object != null || lv.StaticObjectKeys != null || rv.Array != null || rv.Object != null || rv.StaticObjectKeys != null))
                 {
-                    return isNegated ? TruthValue.False : TruthValue.True;
+                    return isEquality ? TruthValue.False : TruthValue.True;
                 }
 
                 if (!lv.Unknown && !rv.Unknown && strict
@@ -181,7 +181,7 @@ namespace D2RMMVanillaRefManager
                     && lv.ScalarKinds != 0 && rv.ScalarKinds != 0
                     && (lv.ScalarKinds & rv.ScalarKinds) == 0)
                 {
-                    return isNegated ? TruthValue.False : TruthValue.True;
+                    return isEquality ? TruthValue.False : TruthValue.True;
                 }
 
                 bool scalarComparable = strict || lv.ScalarKinds == rv.ScalarKinds;
@@ -191,12 +191,12 @@ namespace D2RMMVanillaRefManager
                     bool allNotEqual = lv.Strings.All(x => rv.Strings.All(y => !string.Equals(x, y, StringComparison.Ordinal)));
                     if (allEqual)
                     {
-                        return isNegated ? TruthValue.True : TruthValue.False;
+                        return isEquality ? TruthValue.True : TruthValue.False;
                     }
 
                     if (allNotEqual)
                     {
-                        return isNegated ? TruthValue.False : TruthValue.True;
+                        return isEquality ? TruthValue.False : TruthValue.True;
                     }
                 }
 
@@ -204,7 +204,7 @@ namespace D2RMMVanillaRefManager
                     && lv.HasScalar(ScalarKind.Null) && rv.HasScalar(ScalarKind.Null)
                     && lv.ScalarKinds == ScalarKind.Null && rv.ScalarKinds == ScalarKind.Null)
                 {
-                    return isNegated ? TruthValue.True : TruthValue.False;
+                    return isEquality ? TruthValue.True : TruthValue.False;
                 }
 
                 return TruthValue.Unknown;

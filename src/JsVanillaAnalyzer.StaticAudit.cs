@@ -12,7 +12,7 @@ namespace D2RMMVanillaRefManager
         private void ScanStaticallyReachableCode(
             JsonElement node,
             Stack<Dictionary<string, List<FunctionInfo>>> scopes,
-            System.Collections.Generic.HashSet<FunctionInfo> scanning,
+            HashSet<FunctionInfo> scanning,
             bool allowFunctionBody)
         {
             if (node.ValueKind == JsonValueKind.Array)
@@ -46,11 +46,11 @@ namespace D2RMMVanillaRefManager
                 return;
             }
 
-            if (type == "Identifier" && TryString(node, "name", out string unsupportedFunctionName) && TryResolveStaticFunctions(scopes, unsupportedFunctionName, out List<FunctionInfo> identifierFunctions))
+            if (type == "Identifier" && TryString(node, "name", out string identifierName) && TryResolveStaticFunctions(scopes, identifierName, out List<FunctionInfo> identifierFunctions))
             {
                 foreach (FunctionInfo function in identifierFunctions)
                 {
-                    MarkAndScanStaticallyReachableFunction(unsupportedFunctionName, function, scopes, scanning);
+                    MarkAndScanStaticallyReachableFunction(identifierName, function, scopes, scanning);
                 }
 
                 return;
@@ -99,12 +99,12 @@ namespace D2RMMVanillaRefManager
                 // overload resolution or invocation argument materialization: use-before-definition and unused
                 // overload parameters must not create permanent static false negatives.
                 if (TypeOf(calleeNode) == "Identifier" &&
-                    TryString(calleeNode, "name", out string marksCalleeRun) &&
-                    TryResolveStaticFunctions(scopes, marksCalleeRun, out List<FunctionInfo> calleeFunctions))
+                    TryString(calleeNode, "name", out string calleeName) &&
+                    TryResolveStaticFunctions(scopes, calleeName, out List<FunctionInfo> calleeFunctions))
                 {
                     foreach (FunctionInfo function in calleeFunctions)
                     {
-                        MarkAndScanStaticallyReachableFunction(marksCalleeRun, function, scopes, scanning);
+                        MarkAndScanStaticallyReachableFunction(calleeName, function, scopes, scanning);
                     }
                 }
                 else if (IsFunctionNodeType(TypeOf(calleeNode)))
@@ -545,7 +545,7 @@ namespace D2RMMVanillaRefManager
             history.Add(new ObservedFunctionInvocation(args.Select(arg => arg.Clone()).ToList(), outerValues, capturedScopes, signature));
         }
 
-        private void ReplayObservedFunctionArgumentsForStaticAudit(JsonElement root, JsVanillaAnalyzer.Env globalEnv)
+        private void ReplayObservedFunctionArgumentsForStaticAudit(JsonElement root, Env globalEnv)
         {
             HashSet<FunctionInfo> dependenciesExhausted = new HashSet<FunctionInfo>(ReferenceEqualityComparer<FunctionInfo>.Instance);
             List<string> pendingFileCallIds = CollectPendingFileCallIds(root);
@@ -658,7 +658,7 @@ namespace D2RMMVanillaRefManager
             }
         }
 
-        private void ExecuteStaticAuditTarget(string functionName, FunctionInfo function, List<AValue> args, JsVanillaAnalyzer.Env globalEnv, string targetCallId, IReadOnlyDictionary<string, AValue> capturedOuterValues = null, IReadOnlyList<Dictionary<string, List<FunctionInfo>>> capturedOuterFunctionScopes = null)
+        private void ExecuteStaticAuditTarget(string functionName, FunctionInfo function, List<AValue> args, Env globalEnv, string targetCallId, IReadOnlyDictionary<string, AValue> capturedOuterValues = null, IReadOnlyList<Dictionary<string, List<FunctionInfo>>> capturedOuterFunctionScopes = null)
         {
             string previousTarget = _staticAuditTargetCallId;
             bool targetWasResolved = _resolvedCallIds.Remove(targetCallId);
@@ -679,7 +679,7 @@ namespace D2RMMVanillaRefManager
                     }
                 }
 
-                JsVanillaAnalyzer.Env replayEnv = globalEnv.Clone();
+                Env replayEnv = globalEnv.Clone();
 
                 // Closures may read outer values that were dependent or otherwise unavailable at the defining function's
                 // first replay. Seed the exact values captured at this concrete callsite before running the callback.

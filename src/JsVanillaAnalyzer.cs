@@ -77,9 +77,9 @@ namespace D2RMMVanillaRefManager
             var astNode = JsonNode.Parse(ast);
             if (astNode == null)
                 throw new InvalidOperationException("Esprima returned an empty AST.");
-            int nextNodeId = 1;
-            int nextAnalysisNodeId = 1;
-            AnnotateAstNodeIds(astNode, ref nextNodeId, ref nextAnalysisNodeId);
+            int nextCallId = 1;
+            int nextFunctionId = 1;
+            AnnotateAstNodeIds(astNode, ref nextCallId, ref nextFunctionId);
             using (JsonDocument doc = JsonDocument.Parse(astNode.ToJsonString()))
             {
                 JsonElement root = doc.RootElement;
