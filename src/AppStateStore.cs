@@ -267,18 +267,18 @@ if (!State.Mods.TryGetValue(mod.CacheKey, out record) || record.Extraction == nu
 return null;
 }
 
-ExtractionCacheRecord x = record.Extraction;
-if (!IsSameMod(x.ToolVersion, x.AnalyzerRevision, x.ModPath, x.ModVersion, x.ModJsSha256, mod))
+ExtractionCacheRecord extraction = record.Extraction;
+if (!IsSameMod(extraction.ToolVersion, extraction.AnalyzerRevision, extraction.ModPath, extraction.ModVersion, extraction.ModJsSha256, mod))
 {
 return null;
 }
 
-if (!PathsEqual(x.DataRoot, dataRoot))
+if (!PathsEqual(extraction.DataRoot, dataRoot))
 {
 return null;
 }
 
-return x;
+return extraction;
 }
 }
 
@@ -292,9 +292,9 @@ if (!State.Mods.TryGetValue(mod.CacheKey, out record) || record.Extraction == nu
 return null;
 }
 
-ExtractionCacheRecord x = record.Extraction;
-return IsSameMod(x.ToolVersion, x.AnalyzerRevision, x.ModPath, x.ModVersion, x.ModJsSha256, mod)
-? x
+ExtractionCacheRecord extraction = record.Extraction;
+return IsSameMod(extraction.ToolVersion, extraction.AnalyzerRevision, extraction.ModPath, extraction.ModVersion, extraction.ModJsSha256, mod)
+? extraction
 : null;
 }
 }

@@ -87,7 +87,7 @@ namespace D2RMMVanillaRefManager
                 Thread? thread = _listenerThread;
                 if (thread != null && thread.IsAlive)
                 {
-                    _listenerThread!.Join(300);
+                    thread.Join(300);
                 }
             }
             catch { }
