@@ -341,10 +341,10 @@ namespace D2RMMVanillaRefManager
             while (pending.Count > 0)
             {
                 string current = pending.Pop();
-                IEnumerable<string> jsonFiles;
-                try { jsonFiles = Directory.EnumerateFiles(current, "*.json", SearchOption.TopDirectoryOnly).ToList(); }
+                IEnumerable<string> dataFiles;
+                try { dataFiles = Directory.EnumerateFiles(current, "*", SearchOption.TopDirectoryOnly).Where(PathResolver.IsJsonOrTxt).ToList(); }
                 catch { continue; }
-                foreach (string file in jsonFiles) yield return file;
+                foreach (string file in dataFiles) yield return file;
                 IEnumerable<string> directories;
                 try { directories = Directory.EnumerateDirectories(current).ToList(); }
                 catch { continue; }

@@ -45,17 +45,18 @@ namespace D2RMMVanillaRefManager.Tests
         }
 
         [Fact]
-        public void CopyFileOfModFolderListsItsJsonFilesButSkipsWorkFolders()
+        public void CopyFileOfModFolderListsItsJsonAndTxtFilesButSkipsWorkFolders()
         {
             using var folder = new TestFolder();
             folder.Write("hd/global/ui/panel/a.json", "{}");
             folder.Write("hd/global/ui/panel/b.png", "");
+            folder.Write("hd/global/ui/panel/e.txt", "");
             folder.Write("hd/global/ui/작업/c.json", "{}");
             folder.Write("hd/global/ui/(old)/d.json", "{}");
 
             ModAnalysisResult result = new JsVanillaAnalyzer(folder.Root).Analyze("D2RMM.copyFile('hd/global/ui', 'hd/global/ui', true);");
 
-            Assert.Equal(@"Optional copyFile hd\global\ui\panel\a.json", Describe(result));
+            Assert.Equal("Optional copyFile hd\\global\\ui\\panel\\a.json\nOptional copyFile hd\\global\\ui\\panel\\e.txt", Describe(result));
         }
 
         [Fact]
