@@ -283,6 +283,7 @@ namespace D2RMMVanillaRefManager {
 
             var baseVal = Evaluate(obj, env, ctx);
             bool computed = TryGet(expr, "computed", out var cmp) && cmp.ValueKind == JsonValueKind.True;
+            AValue propertyValue = null;
 
             if (baseVal.Object != null) {
                 var keys = new HashSet<string>(StringComparer.Ordinal);
@@ -293,7 +294,7 @@ namespace D2RMMVanillaRefManager {
                         if (lit.ValueKind == JsonValueKind.String) keys.Add(lit.GetString() ?? string.Empty);
                         else if (lit.ValueKind == JsonValueKind.Number) keys.Add(lit.GetRawText());
                     } else {
-                        foreach (var idx in Evaluate(prop, env, ctx).Strings) keys.Add(idx);
+                        foreach (var idx in (propertyValue ??= Evaluate(prop, env, ctx)).Strings) keys.Add(idx);
                     }
                 }
 
@@ -318,7 +319,7 @@ namespace D2RMMVanillaRefManager {
                         if (lit.ValueKind == JsonValueKind.String) keys.Add(lit.GetString() ?? string.Empty);
                         else if (lit.ValueKind == JsonValueKind.Number) keys.Add(lit.GetRawText());
                     } else {
-                        foreach (var idx in Evaluate(prop, env, ctx).Strings) keys.Add(idx);
+                        foreach (var idx in (propertyValue ??= Evaluate(prop, env, ctx)).Strings) keys.Add(idx);
                     }
                 }
 
@@ -335,7 +336,7 @@ namespace D2RMMVanillaRefManager {
                 if (TypeOf(prop) == "Literal" && TryGet(prop, "value", out var lit) && lit.ValueKind == JsonValueKind.Number && lit.TryGetInt32(out int n)) {
                     indices.Add(n);
                 } else {
-                    foreach (var p in Evaluate(prop, env, ctx).Strings) {
+                    foreach (var p in (propertyValue ??= Evaluate(prop, env, ctx)).Strings) {
                         if (int.TryParse(p, out int idx)) indices.Add(idx);
                     }
                 }

@@ -317,7 +317,8 @@ namespace D2RMMVanillaRefManager
             if (TypeOf(callee) != "MemberExpression") return false;
             if (!TryGet(callee, "object", out var obj) || TypeOf(obj) != "Identifier" || !TryString(obj, "name", out owner)) return false;
             if (!TryGet(callee, "property", out var prop)) return false;
-            if (TypeOf(prop) == "Identifier" && TryString(prop, "name", out member)) return true;
+            bool computed = TryGet(callee, "computed", out var computedElem) && computedElem.ValueKind == JsonValueKind.True;
+            if (!computed && TypeOf(prop) == "Identifier" && TryString(prop, "name", out member)) return true;
             if (TypeOf(prop) == "Literal" && TryGet(prop, "value", out var value) && value.ValueKind == JsonValueKind.String)
             {
                 member = value.GetString() ?? string.Empty;

@@ -213,7 +213,10 @@ internal sealed partial class JsVanillaAnalyzer {
         }
         if (TryDetectIndexedArrayLoop(node, baseEnv, out string indexName, out int count)) {
             count = Math.Min(count, _maxLoopItems);
-            for (int i = 0; i < count; i++) {
+            int start = 0;
+            AValue initialIndex = baseEnv.Get(indexName);
+            if (!initialIndex.Unknown && initialIndex.Strings.Count == 1) int.TryParse(initialIndex.Strings.First(), out start);
+            for (int i = start; i < count; i++) {
                 baseEnv.Set(indexName, AValue.FromNumber(i.ToString(CultureInfo.InvariantCulture)));
                 if (TryGet(node, "body", out var loopBody)) ExecuteNode(loopBody, baseEnv, ctx);
                 if (ctx.Flow?.Returned == true) break;
@@ -242,7 +245,7 @@ internal sealed partial class JsVanillaAnalyzer {
     private void ExecuteForOf(JsonElement node, Env env, ExecContext ctx) {
         if (!TryGet(node, "right", out var rightNode) || !TryGet(node, "left", out var leftNode) || !TryGet(node, "body", out var bodyNode)) return;
         AValue collection = Evaluate(rightNode, env, ctx);
-        if (collection.Array == null || collection.Array.Count == 0) { ExecuteNode(bodyNode, CloneForControlFlow(env, bodyNode), ctx); return; }
+        if (collection.Array == null || collection.Array.Count == 0) { ExecuteNode(bodyNode, CloneForControlFlow(env, bodyNode), ctx with { Flow = new FlowState() }); return; }
         if (!TryGetLoopPattern(leftNode, out var pattern)) { ExecuteNode(bodyNode, CloneForControlFlow(env, bodyNode), ctx); return; }
         Env baseEnv = CloneForControlFlow(env, bodyNode);
         foreach (AValue item in collection.Array.Take(_maxLoopItems)) {
@@ -256,7 +259,7 @@ internal sealed partial class JsVanillaAnalyzer {
     private void ExecuteForIn(JsonElement node, Env env, ExecContext ctx) {
         if (!TryGet(node, "right", out var rightNode) || !TryGet(node, "left", out var leftNode) || !TryGet(node, "body", out var bodyNode)) return;
         List<string> keys = Evaluate(rightNode, env, ctx).GetKnownObjectKeys().Take(_maxLoopItems).ToList();
-        if (!TryGetLoopPattern(leftNode, out var pattern) || keys.Count == 0) { ExecuteNode(bodyNode, CloneForControlFlow(env, bodyNode), ctx); return; }
+        if (!TryGetLoopPattern(leftNode, out var pattern) || keys.Count == 0) { ExecuteNode(bodyNode, CloneForControlFlow(env, bodyNode), ctx with { Flow = new FlowState() }); return; }
         Env baseEnv = CloneForControlFlow(env, bodyNode);
         foreach (string key in keys) {
             BindPattern(pattern, AValue.FromString(key), baseEnv, ctx, true);
@@ -300,6 +303,7 @@ internal sealed partial class JsVanillaAnalyzer {
                     JsonElement element = elements[i];
                     if (element.ValueKind == JsonValueKind.Null) continue;
                     AValue childValue = value.Array != null && i < value.Array.Count ? value.Array[i] : AValue.UnknownValue(value.ExternalDataDependent);
+                    if (TypeOf(element) == "RestElement") childValue = value.Array != null && !value.Unknown ? AValue.FromArray(value.Array.Skip(i).ToList()) : AValue.UnknownValue(value.ExternalDataDependent);
                     BindPattern(element, childValue, env, ctx, shared);
                 }
                 break;

@@ -106,5 +106,35 @@ namespace D2RMMVanillaRefManager.Tests
                 @"Required readTsv global\c.txt",
                 @"Required readTsv global\d.txt"), Describe(result));
         }
+
+        [Fact]
+        public void LoopsAndPatternsFollowWhatTheScriptRuns()
+        {
+            using var folder = new TestFolder();
+            string source = string.Join("\n",
+                "const files = ['global/a.txt', 'global/b.txt'];",
+                "for (let i = 1; i < files.length; i++) { D2RMM.readTsv(files[i]); }",
+                "const [first, ...rest] = ['global/c.txt', 'global/d.txt'];",
+                "D2RMM.readTsv(rest[0]);",
+                "const paths = ['global/e.txt', 'global/f.txt'];",
+                "let k = 0;",
+                "const skipped = paths[k++];",
+                "D2RMM.readTsv(paths[k]);",
+                "function load(list) { for (const x of list) { return x; } D2RMM.readTsv('global/g.txt'); }",
+                "load(config.list);",
+                "function loadKey(map) { for (const key in map) { return key; } D2RMM.readTsv('global/h.txt'); }",
+                "loadKey(config.map);",
+                "const writeJson = 'readTsv';",
+                "D2RMM[writeJson]('global/i.txt');");
+
+            ModAnalysisResult result = new JsVanillaAnalyzer(folder.Root).Analyze(source);
+
+            Assert.Equal(string.Join("\n",
+                @"Required readTsv global\b.txt",
+                @"Required readTsv global\d.txt",
+                @"Required readTsv global\f.txt",
+                @"Required readTsv global\g.txt",
+                @"Required readTsv global\h.txt"), Describe(result));
+        }
     }
 }
