@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Globalization;
 using System.Collections.Concurrent;
@@ -14,6 +15,8 @@ namespace D2RMMVanillaRefManager
 {
         internal sealed partial class JsVanillaAnalyzer
         {
+        private static readonly JsonSerializerOptions JsStringifyOptions = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
         private AValue EvaluateCall(JsonElement call, Env env, ExecContext ctx)
         {
             if (!TryGet(call, "callee", out var callee)) return AValue.UnknownValue(false);
@@ -135,7 +138,7 @@ namespace D2RMMVanillaRefManager
                         {
                             foreach (var item in stringValue.Strings.Take(256))
                             {
-                                result.UnionWith(AValue.FromString(JsonSerializer.Serialize(item)));
+                                result.UnionWith(AValue.FromString(JsonSerializer.Serialize(item, JsStringifyOptions)));
                             }
                         }
                         if (stringValue.HasScalar(ScalarKind.Number))
@@ -291,7 +294,7 @@ namespace D2RMMVanillaRefManager
                     {
                         joined.UnionWith(AValue.FromString(item));
                     }
-                    if (targetValue.Unknown || targetValue.Array.Any(x => x.Unknown)) joined.UnionWith(AValue.UnknownValue(targetValue.ExternalDataDependent));
+                    if (targetValue.Unknown || targetValue.Array.Count > 256 || targetValue.Array.Any(x => x.Unknown)) joined.UnionWith(AValue.UnknownValue(targetValue.ExternalDataDependent));
 
                     return joined.IsEmpty ? AValue.FromString(string.Empty) : joined;
                 }
@@ -333,7 +336,9 @@ namespace D2RMMVanillaRefManager
                     foreach (var text in targetValue.Strings)
                         foreach (var separator in separators)
                         {
-                            var parts = string.IsNullOrEmpty(separator)
+                            var parts = args.Count == 0
+                                ? new[] { text }
+                                : string.IsNullOrEmpty(separator)
                                 ? text.Select(ch => ch.ToString()).ToArray()
                                 : text.Split(new[] { separator }, StringSplitOptions.None);
                             var value = AValue.FromArray(parts

@@ -170,7 +170,8 @@ namespace D2RMMVanillaRefManager
 
                 if (!lv.Unknown && !rv.Unknown && strict
                     && (lv.Array != null || lv.Object != null || lv.StaticObjectKeys != null) != (rv.Array != null || rv.Object != null || rv.StaticObjectKeys != null)
-                    && (lv.Array != null || lv.Object != null || lv.StaticObjectKeys != null || rv.Array != null || rv.Object != null || rv.StaticObjectKeys != null))
+                    && (lv.Array != null || lv.Object != null || lv.StaticObjectKeys != null || rv.Array != null || rv.Object != null || rv.StaticObjectKeys != null)
+                    && !(lv.HasAnyScalar && rv.HasAnyScalar))
                 {
                     return isEquality ? TruthValue.False : TruthValue.True;
                 }
@@ -187,7 +188,8 @@ namespace D2RMMVanillaRefManager
                 bool scalarComparable = strict || lv.ScalarKinds == rv.ScalarKinds;
                 if (!lv.Unknown && !rv.Unknown && scalarComparable && lv.Strings.Count > 0 && rv.Strings.Count > 0)
                 {
-                    bool allEqual = lv.Strings.All(x => rv.Strings.All(y => string.Equals(x, y, StringComparison.Ordinal)));
+                    bool allEqual = lv.Array == null && lv.Object == null && lv.StaticObjectKeys == null && rv.Array == null && rv.Object == null && rv.StaticObjectKeys == null
+                        && lv.Strings.All(x => rv.Strings.All(y => string.Equals(x, y, StringComparison.Ordinal)));
                     bool allNotEqual = lv.Strings.All(x => rv.Strings.All(y => !string.Equals(x, y, StringComparison.Ordinal)));
                     if (allEqual)
                     {
@@ -227,7 +229,7 @@ namespace D2RMMVanillaRefManager
 
                     if (arg.Array != null)
                     {
-                        return TruthValue.True;
+                        return arg.Object != null || arg.HasAnyScalar || arg.StaticObjectKeys != null ? TruthValue.Unknown : TruthValue.True;
                     }
 
                     if (arg.Object != null || arg.HasAnyScalar || arg.StaticObjectKeys != null)
@@ -615,9 +617,9 @@ namespace D2RMMVanillaRefManager
             {
                 foreach (string rs in right.Strings)
                 {
-                    if (long.TryParse(ls, out long lv) && long.TryParse(rs, out long rv))
+                    if (double.TryParse(ls, NumberStyles.Float, CultureInfo.InvariantCulture, out double lv) && double.TryParse(rs, NumberStyles.Float, CultureInfo.InvariantCulture, out double rv))
                     {
-                        result.UnionWith(AValue.FromNumber((op == "+" ? lv + rv : lv - rv).ToString(CultureInfo.InvariantCulture)));
+                        result.UnionWith(AValue.FromNumber(FormatJsNumber(op == "+" ? lv + rv : lv - rv)));
                     }
                 }
             }

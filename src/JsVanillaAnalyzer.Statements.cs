@@ -387,7 +387,7 @@ internal sealed partial class JsVanillaAnalyzer {
         Func<double, double, double> arithmetic = op switch {
             "-=" => static (a, b) => a - b,
             "*=" => static (a, b) => a * b,
-            "/=" => static (a, b) => b == 0 ? double.NaN : a / b,
+            "/=" => static (a, b) => a / b,
             "%=" => static (a, b) => b == 0 ? double.NaN : a % b,
             "**=" => static (a, b) => Math.Pow(a, b),
             _ => null

@@ -136,5 +136,41 @@ namespace D2RMMVanillaRefManager.Tests
                 @"Required readTsv global\g.txt",
                 @"Required readTsv global\h.txt"), Describe(result));
         }
+
+        [Fact]
+        public void ValuesThatMayDifferKeepBothBranchesAndComputeLikeJavaScript()
+        {
+            using var folder = new TestFolder();
+            string parts = string.Join(", ", Enumerable.Range(0, 300).Select(x => "'p" + x + "'"));
+            string first256 = string.Concat(Enumerable.Range(0, 256).Select(x => "p" + x));
+            string source = string.Join("\n",
+                "const o = config.f ? { length: 2 } : { length: 0.5 };",
+                "if (o.length + 1 === 3) { D2RMM.readTsv('global/a.txt'); } else { D2RMM.readTsv('global/b.txt'); }",
+                "const v = config.f ? ['x'] : 'x';",
+                "if (Array.isArray(v)) { D2RMM.readTsv('global/c.txt'); } else { D2RMM.readTsv('global/d.txt'); }",
+                "if (v === 'x') { D2RMM.readTsv('global/e.txt'); } else { D2RMM.readTsv('global/f.txt'); }",
+                "if ([" + parts + "].join('') === '" + first256 + "') { D2RMM.readTsv('global/g.txt'); } else { D2RMM.readTsv('global/h.txt'); }",
+                "if (JSON.stringify('한<b>') === '\"한<b>\"') { D2RMM.readTsv('global/i.txt'); } else { D2RMM.readTsv('global/j.txt'); }",
+                "let n = 1;",
+                "n /= 0;",
+                "D2RMM.readTsv('global/' + n + '.txt');",
+                "D2RMM.readTsv('global/k.txt'.split()[0]);");
+
+            ModAnalysisResult result = new JsVanillaAnalyzer(folder.Root).Analyze(source);
+
+            Assert.Equal(string.Join("\n",
+                @"Required readTsv global\a.txt",
+                @"Required readTsv global\b.txt",
+                @"Required readTsv global\c.txt",
+                @"Required readTsv global\d.txt",
+                @"Required readTsv global\e.txt",
+                @"Required readTsv global\f.txt",
+                @"Required readTsv global\g.txt",
+                @"Required readTsv global\h.txt",
+                @"Required readTsv global\i.txt",
+                @"Required readTsv global\Infinity.txt",
+                @"Optional readTsv global\j.txt",
+                @"Required readTsv global\k.txt"), Describe(result));
+        }
     }
 }
